@@ -1,0 +1,6 @@
+namespace BrileZa.Windows.App.Services;
+
+public interface IClipboardService
+{
+    void SetText(string text);
+}

@@ -1,0 +1,9 @@
+namespace BrileZa.Windows.App.ViewModels;
+
+public enum ShellSection
+{
+    Record,
+    History,
+    Statistics,
+    Settings,
+}

@@ -15,3 +15,18 @@ public sealed record HistoryQuery(
 public sealed record HistoryResponse(
     [property: JsonPropertyName("data")] IReadOnlyList<HistoryItem> Data,
     [property: JsonPropertyName("pageInfo")] HistoryPageInfo PageInfo);
+
+public sealed record HistoryItem(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("text")] string Text,
+    [property: JsonPropertyName("model")] string Model,
+    [property: JsonPropertyName("duration")] double DurationSeconds,
+    [property: JsonPropertyName("fileSize")] long FileSizeBytes,
+    [property: JsonPropertyName("createdAt")] DateTimeOffset CreatedAt,
+    [property: JsonPropertyName("audioUrl")] string? AudioUrl);
+
+public sealed record HistoryPageInfo(
+    [property: JsonPropertyName("total")] int Total,
+    [property: JsonPropertyName("limit")] int Limit,
+    [property: JsonPropertyName("offset")] int Offset,
+    [property: JsonPropertyName("hasMore")] bool HasMore);

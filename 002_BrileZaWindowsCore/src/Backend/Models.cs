@@ -109,3 +109,35 @@ public sealed record QuotaSnapshot(
     /// </summary>
     public string ResetDisplay => NextResetAtUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? NextResetReadable ?? "Not provided";
 }
+
+public sealed record QuotaPlan(
+    [property: JsonPropertyName("code")] string? Code,
+    [property: JsonPropertyName("name")] string? Name,
+    [property: JsonPropertyName("operations_limit")] int? OperationsLimit);
+
+public sealed record QuotaUsage(
+    [property: JsonPropertyName("operations_used")] int? OperationsUsed);
+
+public sealed record StatisticsResponse(
+    [property: JsonPropertyName("statistics")] UserStatistics Statistics,
+    [property: JsonPropertyName("trends")] IReadOnlyList<TrendPoint>? Trends,
+    [property: JsonPropertyName("quota")] QuotaSnapshot? Quota);
+
+public sealed record TranscriptionModelMetadata(
+    [property: JsonPropertyName("color")] string? Color,
+    [property: JsonPropertyName("badge")] string? Badge,
+    [property: JsonPropertyName("description")] string? Description);
+
+public sealed record TranscriptionModelDefinition(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("owner")] string Owner,
+    [property: JsonPropertyName("isPaid")] bool IsPaid,
+    [property: JsonPropertyName("creditsPerRun")] int CreditsPerRun,
+    [property: JsonPropertyName("metadata")] TranscriptionModelMetadata? Metadata);
+
+public sealed record TranscriptionPipelineResult(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("text")] string Text,
+    [property: JsonPropertyName("model")] string Model,
+    [property: JsonPropertyName("duration")] double DurationSeconds);

@@ -22,3 +22,21 @@ public interface IAppUpdateService
     /// </summary>
     void ApplyPreparedUpdateAndRestart();
 }
+
+public sealed record AppUpdateServiceStatus(
+    bool IsEnabled,
+    bool IsConfigured,
+    bool IsInstalled,
+    bool IsPortable,
+    string FeedBaseUrl,
+    string Channel,
+    string FeedBaseUrlSourceDisplay,
+    string ChannelSourceDisplay,
+    string? CurrentVersion,
+    string? PendingVersion,
+    string Message);
+
+public sealed record AppUpdateCheckResult(
+    AppUpdateCheckOutcome Outcome,
+    string Message,
+    string? Version = null);

@@ -1,3 +1,5 @@
+using BrileZa.Windows.App.CrashReporting;
+
 namespace BrileZa.Windows.App.Services;
 
 public interface IUserPreferencesStore
@@ -6,3 +8,10 @@ public interface IUserPreferencesStore
 
     void Save(UserPreferencesSnapshot snapshot);
 }
+
+/// <summary>
+/// A null model id means none has been chosen yet.
+/// </summary>
+public sealed record UserPreferencesSnapshot(
+    string? TranscriptionModelId = null,
+    CrashUploadMode CrashUploadMode = CrashUploadMode.Prompt);

@@ -74,6 +74,7 @@ public sealed class AppJobTests
 
         Assert.Same(app.Main.Record, app.Main.CurrentView);
         Assert.NotEqual(session.RefreshToken, app.SessionStore.Load()!.RefreshToken);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => server.Auth().RefreshSessionAsync(server.Settings, session));
         await app.Main.Statistics.LoadAsync();
         Assert.Null(app.Main.Statistics.StatusMessage);
     }

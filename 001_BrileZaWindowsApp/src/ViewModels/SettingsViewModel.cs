@@ -8,44 +8,25 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace BrileZa.Windows.App.ViewModels;
 
-public sealed partial class SettingsViewModel : ObservableObject
+public sealed partial class SettingsViewModel(
+    SessionManager sessions,
+    AppUpdateOptions updateOptions,
+    IAppUpdateService updates,
+    CrashReporter crashReporter,
+    IUserPreferencesStore preferences,
+    DesktopIntegrationService integration,
+    string supportBundleDirectory) : ObservableObject
 {
-    private readonly SessionManager _sessions;
-    private readonly IAppUpdateService _updates;
-    private readonly CrashReporter _crashReporter;
-    private readonly IUserPreferencesStore _preferences;
-    private readonly string _supportBundleDirectory;
+    public SupabaseSettings Supabase => sessions.Settings;
 
-    public SettingsViewModel(
-        SessionManager sessions,
-        AppUpdateOptions updateOptions,
-        IAppUpdateService updates,
-        CrashReporter crashReporter,
-        IUserPreferencesStore preferences,
-        DesktopIntegrationService integration,
-        string supportBundleDirectory)
-    {
-        _sessions = sessions;
-        _updates = updates;
-        _crashReporter = crashReporter;
-        _preferences = preferences;
-        _supportBundleDirectory = supportBundleDirectory;
-        UpdateOptions = updateOptions;
-        Integration = integration.GetSummary();
-        _updateStatus = updates.GetStatus();
-        _crashUploadMode = preferences.Load().CrashUploadMode;
-    }
+    public AppUpdateOptions UpdateOptions { get; } = updateOptions;
 
-    public SupabaseSettings Supabase => _sessions.Settings;
-
-    public AppUpdateOptions UpdateOptions { get; }
-
-    public DesktopIntegrationSummary Integration { get; }
+    public DesktopIntegrationSummary Integration { get; } = integration.GetSummary();
 
     public IReadOnlyList<CrashUploadMode> CrashUploadModes { get; } = Enum.GetValues<CrashUploadMode>();
 
     [ObservableProperty]
-    private AppUpdateServiceStatus _updateStatus;
+    private AppUpdateServiceStatus _updateStatus = updates.GetStatus();
 
     [ObservableProperty]
     private int _updateProgress;
@@ -58,7 +39,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private bool _isUpdateReady;
 
     [ObservableProperty]
-    private CrashUploadMode _crashUploadMode;
+    private CrashUploadMode _crashUploadMode = preferences.Load().CrashUploadMode;
 
     [ObservableProperty]
     private string? _crashUploadMessage;
@@ -67,16 +48,16 @@ public sealed partial class SettingsViewModel : ObservableObject
     private string? _supportBundleMessage;
 
     partial void OnCrashUploadModeChanged(CrashUploadMode value) =>
-        _preferences.Save(_preferences.Load() with { CrashUploadMode = value });
+        preferences.Save(preferences.Load() with { CrashUploadMode = value });
 
     [RelayCommand]
     private async Task CheckForUpdatesAsync()
     {
         UpdateProgress = 0;
-        var result = await _updates.CheckAndPrepareUpdateAsync(new Progress<int>(value => UpdateProgress = value));
+        var result = await updates.CheckAndPrepareUpdateAsync(new Progress<int>(value => UpdateProgress = value));
         UpdateMessage = result.Message;
         IsUpdateReady = result.Outcome == AppUpdateCheckOutcome.UpdateReady;
-        UpdateStatus = _updates.GetStatus();
+        UpdateStatus = updates.GetStatus();
     }
 
     [RelayCommand(CanExecute = nameof(IsUpdateReady))]
@@ -84,7 +65,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         try
         {
-            _updates.ApplyPreparedUpdateAndRestart();
+            updates.ApplyPreparedUpdateAndRestart();
         }
         catch (Exception exception)
         {
@@ -95,7 +76,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task UploadCrashReportsAsync()
     {
-        var summary = await _crashReporter.RunUploadPassAsync(_sessions.Settings, CrashUploadMode, requestedByUser: true, () => true);
+        var summary = await crashReporter.RunUploadPassAsync(sessions.Settings, CrashUploadMode, requestedByUser: true, () => true);
         CrashUploadMessage = CrashUploadMode == CrashUploadMode.Off
             ? "Crash uploads are off."
             : summary.UploadAlreadyRunning
@@ -111,8 +92,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         try
         {
-            var path = Path.Combine(_supportBundleDirectory, $"BrileZa-support-{DateTime.Now:yyyyMMdd-HHmmss}.zip");
-            SupportBundleContents.Collect(_crashReporter, _sessions.Settings, UpdateStatus, Integration).WriteZip(path);
+            var path = Path.Combine(supportBundleDirectory, $"BrileZa-support-{DateTime.Now:yyyyMMdd-HHmmss}.zip");
+            SupportBundleContents.Collect(crashReporter, sessions.Settings, UpdateStatus, Integration).WriteZip(path);
             SupportBundleMessage = $"Support bundle written to {path}";
         }
         catch (Exception exception)
@@ -122,5 +103,5 @@ public sealed partial class SettingsViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void SignOut() => _sessions.SignOut();
+    private void SignOut() => sessions.SignOut();
 }

@@ -62,7 +62,7 @@ public sealed class RulesTests
         Assert.Equal("https://packaged.test/feed", options.FeedBaseUrl);
         Assert.Equal("production", options.Channel);
         Assert.Equal(
-            ("Environment variable", "appsettings.json", "Environment variable"),
+            ("appsettings.local.json", "appsettings.json", "Environment variable"),
             (options.EnabledSourceDisplay, options.FeedBaseUrlSourceDisplay, options.ChannelSourceDisplay));
     }
 

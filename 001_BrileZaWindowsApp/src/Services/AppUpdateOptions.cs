@@ -74,7 +74,7 @@ public sealed record AppUpdateOptions
             FeedBaseUrl = TrimTrailingSlash(feedBaseUrl),
             Channel = channel,
             EnabledSourceDisplay = ResolveSource(
-                environmentEnabled,
+                TryParseBoolean(environmentEnabled, out _) ? environmentEnabled : null,
                 localOptions?.Updates?.Enabled?.ToString(),
                 packageOptions?.Updates?.Enabled?.ToString(),
                 hasDefault: true),

@@ -125,9 +125,7 @@ public sealed class AppJobTests
     public async Task RecordingShowsLevelAndTimeThenTranscribesAndCopies()
     {
         using var server = new StubServer();
-        using var app = new AppHarness(server);
-        await app.SignInAsync();
-        await app.Main.InitializeAsync();
+        using var app = await AppHarness.StartSignedInAsync(server);
         var record = app.Main.Record;
 
         record.StartCommand.Execute(null);
@@ -144,9 +142,7 @@ public sealed class AppJobTests
     public async Task HistoryFiltersPagesPlaysAndCopiesWhileShown()
     {
         using var server = new StubServer();
-        using var app = new AppHarness(server);
-        await app.SignInAsync();
-        await app.Main.InitializeAsync();
+        using var app = await AppHarness.StartSignedInAsync(server);
         for (var run = 0; run < 10; run++)
         {
             await app.RecordAsync();
@@ -189,9 +185,7 @@ public sealed class AppJobTests
     public async Task StatisticsShowTheRangeWithTrendsModelUsageAndQuota()
     {
         using var server = new StubServer();
-        using var app = new AppHarness(server);
-        await app.SignInAsync();
-        await app.Main.InitializeAsync();
+        using var app = await AppHarness.StartSignedInAsync(server);
         await app.RecordAsync();
         await app.RecordAsync();
         var statistics = app.Main.Statistics;
@@ -226,9 +220,7 @@ public sealed class AppJobTests
     public async Task ShellShowsEachSectionAndSignsOut()
     {
         using var server = new StubServer();
-        using var app = new AppHarness(server);
-        await app.SignInAsync();
-        await app.Main.InitializeAsync();
+        using var app = await AppHarness.StartSignedInAsync(server);
 
         Assert.Equal([ShellSection.Record, ShellSection.History, ShellSection.Statistics, ShellSection.Settings], app.Main.Sections);
         app.Main.SelectedSection = ShellSection.Settings;

@@ -86,9 +86,15 @@ public sealed class AppHarness : IDisposable
     public FakePlayback Playback { get; } = new();
     public FakeUpdates Updates { get; } = new();
 
-    public async Task SignInAsync(string email = "user@example.com")
+    /// <summary>
+    /// A new account signed in, then the shell started as App.OnStartup starts it.
+    /// </summary>
+    public static async Task<AppHarness> StartSignedInAsync(StubServer server)
     {
-        await Sessions.SignUpAsync(email, "secret-password");
+        var app = new AppHarness(server);
+        await app.Sessions.SignUpAsync("user@example.com", "secret-password");
+        await app.Main.InitializeAsync();
+        return app;
     }
 
     public async Task<string> RecordAsync()

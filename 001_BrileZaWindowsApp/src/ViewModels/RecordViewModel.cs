@@ -42,9 +42,6 @@ public sealed partial class RecordViewModel : ObservableObject
     private TranscriptionModelDefinition? _selectedModel;
 
     [ObservableProperty]
-    private bool _isRecording;
-
-    [ObservableProperty]
     private float _level;
 
     [ObservableProperty]
@@ -104,7 +101,6 @@ public sealed partial class RecordViewModel : ObservableObject
         {
             _activeRecording = _recording.Start();
             DeviceName = _activeRecording.DeviceName;
-            IsRecording = true;
             Transcript = null;
             StatusMessage = "Recording…";
             _ticker.Start();
@@ -119,7 +115,6 @@ public sealed partial class RecordViewModel : ObservableObject
     private async Task StopAsync()
     {
         _ticker.Stop();
-        IsRecording = false;
         Level = 0;
         try
         {

@@ -19,8 +19,6 @@ public sealed partial class SupportBundleContents
 
     private readonly Dictionary<string, string> _entries = new(StringComparer.Ordinal);
 
-    public IReadOnlyDictionary<string, string> Entries => _entries;
-
     public static SupportBundleContents Collect(
         CrashReporter crashReporter,
         SupabaseSettings supabase,

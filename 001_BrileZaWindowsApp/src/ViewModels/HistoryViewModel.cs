@@ -32,12 +32,16 @@ public sealed partial class HistoryViewModel : ObservableObject
     }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PageDisplay))]
     private IReadOnlyList<HistoryItem> _items = [];
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PageDisplay))]
+    [NotifyCanExecuteChangedFor(nameof(NextPageCommand))]
     private HistoryPageInfo? _pageInfo;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(PreviousPageCommand))]
     private int _offset;
 
     [ObservableProperty]
@@ -95,10 +99,6 @@ public sealed partial class HistoryViewModel : ObservableObject
         {
             StatusMessage = exception.Message;
         }
-
-        OnPropertyChanged(nameof(PageDisplay));
-        NextPageCommand.NotifyCanExecuteChanged();
-        PreviousPageCommand.NotifyCanExecuteChanged();
     }
 
     [RelayCommand]

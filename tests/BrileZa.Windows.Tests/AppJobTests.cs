@@ -60,6 +60,11 @@ public sealed class AppJobTests
         Assert.Null(app.Main.SignIn.StatusMessage);
         Assert.Equal("google.person@example.com", app.Main.SignedInEmail);
         Assert.Same(app.Main.Record, app.Main.CurrentView);
+
+        var foreign = await server.SignUpAsync("other@example.com");
+        using var misled = new AppHarness(server, new TestBrowser(server.Client, new Uri($"http://localhost:5173/auth/callback#access_token={foreign.AccessToken}&refresh_token={foreign.RefreshToken}")));
+        await misled.Main.SignIn.ContinueWithGoogleCommand.ExecuteAsync(null);
+        Assert.False(misled.Main.IsSignedIn);
     }
 
     [Fact]

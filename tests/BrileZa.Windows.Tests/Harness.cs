@@ -109,19 +109,22 @@ public sealed class AppHarness : IDisposable
 
 /// <summary>
 /// Does what a browser does: opens the sign-in page, follows its redirect to the loopback
-/// address (the fragment stays in the browser), and runs the page's script, which sends the
-/// fragment back as the query.
+/// address (the fragment stays in the browser), and runs the page's script, if it gets one,
+/// which adds the fragment to the query. Given <paramref name="otherCallback"/>, another page
+/// sends the browser there instead.
 /// </summary>
-public sealed class TestBrowser(HttpClient server) : IOAuthBrowserLauncher
+public sealed class TestBrowser(HttpClient server, Uri? otherCallback = null) : IOAuthBrowserLauncher
 {
     public void Open(Uri uri) => Task.Run(async () =>
     {
         using var signInPage = await server.GetAsync(uri);
-        var callback = signInPage.Headers.Location!;
+        var callback = otherCallback ?? signInPage.Headers.Location!;
         using var browser = new HttpClient();
         var page = await browser.GetStringAsync(callback);
-        Assert.Contains("location.hash", page);
-        await browser.GetStringAsync(callback.GetLeftPart(UriPartial.Path) + "?" + callback.Fragment.TrimStart('#'));
+        if (page.Contains("location.hash"))
+        {
+            await browser.GetStringAsync(callback.GetLeftPart(UriPartial.Query) + (callback.Query.Length > 0 ? "&" : "?") + callback.Fragment.TrimStart('#'));
+        }
     }).GetAwaiter().GetResult();
 }
 

@@ -5,12 +5,13 @@ namespace BrileZa.Windows.Core.Auth;
 
 /// <summary>
 /// Tokens arrive in the URL fragment, which a browser never sends to a server, so a callback
-/// without a query gets a page whose script sends the fragment back as the query.
+/// whose query is still the redirect address's own gets a page whose script adds the fragment
+/// to the query.
 /// </summary>
 public sealed class LoopbackOAuthCallbackListener : ILoopbackOAuthCallbackListener
 {
     private const string FragmentRelayPage =
-        "<html><body><script>location.replace(location.pathname + '?' + location.hash.substring(1));</script></body></html>";
+        "<html><body><script>location.replace(location.pathname + (location.search ? location.search + '&' : '?') + location.hash.substring(1));</script></body></html>";
 
     private const string CompletedPage =
         "<html><body>BrileZa sign-in is complete. You can close this browser window.</body></html>";
@@ -36,13 +37,13 @@ public sealed class LoopbackOAuthCallbackListener : ILoopbackOAuthCallbackListen
             }
 
             var callbackUrl = context.Request.Url!;
-            var hasQuery = callbackUrl.Query.Length > 1;
-            var page = Encoding.UTF8.GetBytes(hasQuery ? CompletedPage : FragmentRelayPage);
+            var hasAnswer = callbackUrl.Query != redirectUri.Query;
+            var page = Encoding.UTF8.GetBytes(hasAnswer ? CompletedPage : FragmentRelayPage);
             context.Response.ContentType = "text/html; charset=utf-8";
             await context.Response.OutputStream.WriteAsync(page, cancellationToken);
             context.Response.Close();
 
-            if (hasQuery)
+            if (hasAnswer)
             {
                 return callbackUrl.AbsoluteUri;
             }

@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using BrileZa.Windows.Core.Configuration;
 
@@ -12,7 +13,7 @@ public sealed class SupabaseAuthService(
 {
     /// <summary>
     /// This exact address must match the port and path the loopback listener waits on and the
-    /// redirect URL allowed by the service.
+    /// redirect URL allowed by the service; each sign-in adds its own state value as the query.
     /// </summary>
     private static readonly Uri GoogleRedirectUri = new("http://localhost:5173/auth/callback", UriKind.Absolute);
     /// <summary>
@@ -51,15 +52,24 @@ public sealed class SupabaseAuthService(
     {
         EnsureConfigured(settings);
 
-        var authorizeEndpoint = BuildGoogleAuthorizeEndpoint(settings.Url);
+        // The callback must bring back this sign-in's random state, so tokens that another page
+        // sends to the loopback address are not taken.
+        var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        var redirectUri = new Uri($"{GoogleRedirectUri.AbsoluteUri}?state={state}", UriKind.Absolute);
+        var authorizeEndpoint = BuildGoogleAuthorizeEndpoint(settings.Url, redirectUri);
         // The listener is started before the browser opens so a fast redirect back to the loopback
         // address cannot arrive before anything is listening; awaiting it only after Open keeps
         // that order.
-        var callbackTask = _callbackListener.WaitForCallbackUrlAsync(GoogleRedirectUri, cancellationToken);
+        var callbackTask = _callbackListener.WaitForCallbackUrlAsync(redirectUri, cancellationToken);
         _browserLauncher.Open(authorizeEndpoint);
 
         var callbackUrl = await callbackTask;
         var callbackParameters = ParseCallbackParameters(callbackUrl);
+        if (GetRequiredParameter(callbackParameters, "state") != state)
+        {
+            throw new InvalidOperationException("Supabase OAuth callback does not belong to this sign-in.");
+        }
+
         var accessToken = GetRequiredParameter(callbackParameters, "access_token");
         // A missing refresh token is allowed here and stored as an empty string;
         // RefreshSessionAsync later rejects such a session before calling the service.
@@ -197,14 +207,14 @@ public sealed class SupabaseAuthService(
         return request;
     }
 
-    private static Uri BuildGoogleAuthorizeEndpoint(string supabaseUrl)
+    private static Uri BuildGoogleAuthorizeEndpoint(string supabaseUrl, Uri redirectUri)
     {
         // Trimming a trailing '/' keeps settings URLs with or without one from producing a double
         // slash before /auth/v1.
         var normalized = supabaseUrl.TrimEnd('/');
         // The redirect URI is escaped as one value so its own ':' and '/' do not break the outer
         // query string.
-        var redirect = Uri.EscapeDataString(GoogleRedirectUri.AbsoluteUri);
+        var redirect = Uri.EscapeDataString(redirectUri.AbsoluteUri);
         return new Uri($"{normalized}/auth/v1/authorize?provider=google&redirect_to={redirect}&prompt=select_account", UriKind.Absolute);
     }
 

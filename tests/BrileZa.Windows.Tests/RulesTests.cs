@@ -81,7 +81,7 @@ public sealed class RulesTests
     {
         var statistics = new UserStatistics(3, 3725, 2L * 1024 * 1024 * 1024 * 1024, 2.5, 1, 2, [], 97.24);
         Assert.Equal(("01:02:05", "3s", "2048 GB", "97.2%"), (statistics.TotalDurationDisplay, statistics.AverageDurationDisplay, statistics.TotalFileSizeDisplay, statistics.SuccessRateDisplay));
-        Assert.Equal("01:30", (statistics with { TotalDurationSeconds = 90 }).TotalDurationDisplay);
+        Assert.Equal(("01:30", "25:00:00"), ((statistics with { TotalDurationSeconds = 90 }).TotalDurationDisplay, (statistics with { TotalDurationSeconds = 90000 }).TotalDurationDisplay));
 
         var unlimited = new QuotaSnapshot(new QuotaPlan("free", null, 0), new QuotaUsage(12), false, false, null, null, "in 3 days");
         Assert.Equal(("free", "12 used", "in 3 days"), (unlimited.PlanDisplay, unlimited.UsageDisplay, unlimited.ResetDisplay));

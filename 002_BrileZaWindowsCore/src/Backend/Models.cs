@@ -29,7 +29,7 @@ public sealed record UserStatistics(
         var duration = TimeSpan.FromSeconds(Math.Max(durationSeconds, 0));
         if (duration.TotalHours >= 1)
         {
-            return duration.ToString(@"hh\:mm\:ss");
+            return $@"{(int)duration.TotalHours:00}:{duration:mm\:ss}";
         }
 
         if (duration.TotalMinutes >= 1)

@@ -4,8 +4,8 @@ namespace BrileZa.Windows.Core.Configuration;
 
 public static class WindowsAppSettingsLoader
 {
-    private const string SupabaseUrlKey = "SUPABASE_URL";
-    private const string SupabaseAnonKey = "SUPABASE_ANON_KEY";
+    private const string SupabaseUrlEnvironmentVariable = "SUPABASE_URL";
+    private const string SupabaseAnonKeyEnvironmentVariable = "SUPABASE_ANON_KEY";
 
     /// <summary>
     /// Each value is resolved on its own in this order: environment variable, then
@@ -16,29 +16,29 @@ public static class WindowsAppSettingsLoader
     {
         // Both files are read even when environment variables are set, so malformed JSON throws
         // here regardless of precedence.
-        var localFileSettings = LoadFromJson(baseDirectory, "appsettings.json");
-        var userSettings = LoadFromJson(baseDirectory, "appsettings.local.json");
+        var packageSettings = LoadFromJson(baseDirectory, "appsettings.json");
+        var localSettings = LoadFromJson(baseDirectory, "appsettings.local.json");
 
-        var environmentUrl = Environment.GetEnvironmentVariable(SupabaseUrlKey);
-        var environmentAnonKey = Environment.GetEnvironmentVariable(SupabaseAnonKey);
+        var environmentUrl = Environment.GetEnvironmentVariable(SupabaseUrlEnvironmentVariable);
+        var environmentAnonKey = Environment.GetEnvironmentVariable(SupabaseAnonKeyEnvironmentVariable);
 
         var resolvedUrl = FirstNonEmpty(
             environmentUrl,
-            userSettings?.Supabase?.Url,
-            localFileSettings?.Supabase?.Url);
+            localSettings?.Supabase?.Url,
+            packageSettings?.Supabase?.Url);
 
         var resolvedAnonKey = FirstNonEmpty(
             environmentAnonKey,
-            userSettings?.Supabase?.AnonKey,
-            localFileSettings?.Supabase?.AnonKey);
+            localSettings?.Supabase?.AnonKey,
+            packageSettings?.Supabase?.AnonKey);
 
         // An unresolved value becomes an empty string, which IsConfigured reports as not
         // configured.
         return new SupabaseSettings(
             resolvedUrl ?? string.Empty,
             resolvedAnonKey ?? string.Empty,
-            ResolveSource(environmentUrl, userSettings?.Supabase?.Url, localFileSettings?.Supabase?.Url),
-            ResolveSource(environmentAnonKey, userSettings?.Supabase?.AnonKey, localFileSettings?.Supabase?.AnonKey));
+            ResolveSource(environmentUrl, localSettings?.Supabase?.Url, packageSettings?.Supabase?.Url),
+            ResolveSource(environmentAnonKey, localSettings?.Supabase?.AnonKey, packageSettings?.Supabase?.AnonKey));
     }
 
     /// <summary>

@@ -213,7 +213,7 @@ public sealed class VelopackAppUpdateService : IAppUpdateService
     {
         // A blank channel is shown as "test" only in messages; the manager receives the original
         // value.
-        return string.IsNullOrWhiteSpace(channel) ? "test" : channel;
+        return string.IsNullOrWhiteSpace(channel) ? AppUpdateOptions.DefaultChannel : channel;
     }
 
     private static void AddBreadcrumb(string action, string? detail = null)

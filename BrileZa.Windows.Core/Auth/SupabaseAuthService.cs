@@ -170,7 +170,7 @@ public sealed class SupabaseAuthService(
 
         // A blank profile email is replaced by a fixed placeholder so the session always carries a
         // non-empty email.
-        return string.IsNullOrWhiteSpace(payload.Email) ? "google-user" : payload.Email!;
+        return string.IsNullOrWhiteSpace(payload.Email) ? "google-user" : payload.Email;
     }
 
     private static HttpRequestMessage CreatePasswordRequest(
@@ -276,7 +276,7 @@ public sealed class SupabaseAuthService(
 
     private static string ResolveEmail(string? responseEmail, string requestedEmail)
     {
-        return string.IsNullOrWhiteSpace(responseEmail) ? requestedEmail : responseEmail!;
+        return string.IsNullOrWhiteSpace(responseEmail) ? requestedEmail : responseEmail;
     }
 
     private static bool HasPasswordSession(SupabaseAuthPayload payload)

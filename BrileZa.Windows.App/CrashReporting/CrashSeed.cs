@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Threading;
 
 namespace BrileZa.Windows.App.CrashReporting;
@@ -11,7 +10,7 @@ public static class CrashSeed
 {
     private const string CrashSeedVariable = "BRILEZA_CRASH_TEST";
 
-    public static void ScheduleFromEnvironment(CrashReporter reporter, System.Windows.Threading.Dispatcher dispatcher)
+    public static void ScheduleFromEnvironment(CrashReporter reporter, Dispatcher dispatcher)
     {
         var value = Environment.GetEnvironmentVariable(CrashSeedVariable);
         // Unset or blank means no seed; this is the normal path and nothing is recorded.

@@ -1,5 +1,4 @@
 using Velopack;
-using Velopack.Locators;
 
 namespace BrileZa.Windows.App.Services;
 

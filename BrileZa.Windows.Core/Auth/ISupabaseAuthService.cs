@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
 using BrileZa.Windows.Core.Configuration;
 
 namespace BrileZa.Windows.Core.Auth;

@@ -1,7 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace BrileZa.Windows.Core.Auth;
 
 public sealed record PasswordSignUpResult(string Email, AuthSession? Session)

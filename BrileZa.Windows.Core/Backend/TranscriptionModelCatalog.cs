@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace BrileZa.Windows.Core.Backend;
 
 public static class TranscriptionModelCatalog

@@ -5,7 +5,6 @@ using BrileZa.Windows.Core.Auth;
 using BrileZa.Windows.Core.Backend;
 using BrileZa.Windows.Core.Configuration;
 using BrileZa.Windows.Integration;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace BrileZa.Windows.Tests;

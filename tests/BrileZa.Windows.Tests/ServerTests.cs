@@ -1,6 +1,5 @@
 using BrileZa.Windows.Core.Auth;
 using BrileZa.Windows.Core.Backend;
-using BrileZa.Windows.Core.Configuration;
 
 namespace BrileZa.Windows.Tests;
 

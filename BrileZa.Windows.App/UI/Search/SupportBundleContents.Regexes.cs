@@ -4,8 +4,6 @@ namespace BrileZa.Windows.App.UI.Search;
 
 partial class SupportBundleContents
 {
-    // MARK: - Regex catalogue
-    //
     // 1. user profile path  →  the prefix is captured so the path structure stays diagnosable
     // 2. auth-token query   →  the parameter name is captured as <key>
 
